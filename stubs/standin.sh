@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the SQL Server stand-in (stubs/SqlServerStandIn: NOT a SQL Server, a TDS endpoint over PostgreSQL) on
 # 127.0.0.1,1433, over a throwaway PostgreSQL cluster on 127.0.0.1:5433, installing Debian's postgresql where it
-# is missing. The destination table's script (src/SqlWorkloadCollector/CreateStatisticsTable.sql) runs at its start.
+# is missing. The destination table's script (src/SqlWorkloadCollector/QueryStatisticsTable.sql) runs at its start.
 # Usage: stubs/standin.sh [start|stop]     Ports: STANDIN_PORT (1433), STANDIN_PG_PORT (5433)
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -28,7 +28,7 @@ as_postgres "$pgbin/pg_ctl" -D "$run/pg" -l "$run/pg/log" -w -o "-p $pgport -k $
 dotnet build "$here/SqlServerStandIn" -c Release -v q -nologo >/dev/null
 nohup dotnet "$here/SqlServerStandIn/bin/Release/net10.0/SqlServerStandIn.dll" --port "$port" \
   --postgres "Host=127.0.0.1;Port=$pgport;Username=postgres;Database=postgres" \
-  "$here/../src/SqlWorkloadCollector/CreateStatisticsTable.sql" > "$run/standin.log" 2>&1 &
+  "$here/../src/SqlWorkloadCollector/QueryStatisticsTable.sql" > "$run/standin.log" 2>&1 &
 echo $! > "$run/standin.pid"
 for i in $(seq 1 120); do
   if (echo > "/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
