@@ -51,7 +51,7 @@ namespace SqlWorkloadCollector
                     {
                         Print(oItem, oOutput);
                     }
-                    if (!bEnded) oCollector.Task.Wait(200, CancellationToken.None);
+                    if (!bEnded) Task.WaitAny(new[] { oCollector.Task }, 200);
                 }
 
                 if (oCollector.Task.IsFaulted)
