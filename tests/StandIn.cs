@@ -30,6 +30,25 @@ namespace SqlWorkloadCollector.Tests
             }
         }
 
+        public static List<object[]> Rows(string sSql)
+        {
+            List<object[]> oRows = new List<object[]>();
+            using (SqlConnection oConnection = new SqlConnection(ConnectionString))
+            {
+                oConnection.Open();
+                using (SqlDataReader oReader = new SqlCommand(sSql, oConnection).ExecuteReader())
+                {
+                    while (oReader.Read())
+                    {
+                        object[] oValues = new object[oReader.FieldCount];
+                        oReader.GetValues(oValues);
+                        oRows.Add(oValues);
+                    }
+                }
+            }
+            return oRows;
+        }
+
         // The workload of the jobs: one statement run three times, another twice.
         public static void RunWorkload(string sDatabase)
         {
