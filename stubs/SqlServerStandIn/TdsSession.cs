@@ -55,7 +55,12 @@ namespace SqlServerStandIn
                 } while ((bHeader[1] & 0x01) == 0);
                 byte[] bPayload = oMessage.ToArray();
 
-                if ((bStatus & 0x18) != 0) UseDatabase(msLoginDatabase, false);   // connection reset from the client's pool
+                if ((bStatus & 0x18) != 0)
+                {
+                    // A connection taken again from the client's pool: as sp_reset_connection, back to the login's database, without #temp tables.
+                    UseDatabase(msLoginDatabase, false);
+                    using (NpgsqlCommand oCommand = new NpgsqlCommand("DISCARD TEMP", moPg)) oCommand.ExecuteNonQuery();
+                }
 
                 bool bGoOn = true;
                 try
