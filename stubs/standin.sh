@@ -11,7 +11,7 @@ pgport=${STANDIN_PG_PORT:-5433}
 as_postgres() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
 
 if [ -f "$run/standin.pid" ]; then kill "$(cat "$run/standin.pid")" 2>/dev/null || true; fi
-if [ -f "$run/pg/postmaster.pid" ]; then as_postgres "$(cat "$run/bin")/pg_ctl" -D "$run/pg" -m fast stop >/dev/null || true; fi
+if [ -f "$run/pg/postmaster.pid" ]; then as_postgres "$(cat "$run/pgbin")/pg_ctl" -D "$run/pg" -m fast stop >/dev/null || true; fi
 rm -rf "$run"
 [ "${1:-start}" = stop ] && exit 0
 
@@ -20,7 +20,7 @@ if [ -z "$pgbin" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
   pgbin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
 fi
-mkdir -p "$run/pg" && echo "$pgbin" > "$run/bin"
+mkdir -p "$run/pg" && echo "$pgbin" > "$run/pgbin"
 [ "$(id -u)" = 0 ] && chown -R postgres "$run"
 as_postgres "$pgbin/initdb" -D "$run/pg" -U postgres -A trust >/dev/null
 as_postgres "$pgbin/pg_ctl" -D "$run/pg" -l "$run/pg/log" -w -o "-p $pgport -k $run -c listen_addresses=127.0.0.1" start >/dev/null

@@ -97,38 +97,11 @@ namespace SqlWorkloadCollector.Tests
             }
         }
 
-        [Fact]
-        public void M2_AllQueries_DeltasAgainstHistory()
+        // Two collections around the workload, then one more around a single execution of SELECT 1.
+        private static void AssertDeltasOfTheWorkload(SqlQueryStatCollectionMethods eMethod)
         {
-            string sDatabase = StandIn.CreateDatabase("m2");
-            using (SqlQueryStatCollector oCollector = StandIn.Start(StandIn.Settings(SqlQueryStatCollectionMethods.M2_RetrieveStatisticsForAllQueriesAndCalculateDeltaClientSide, sDatabase)))
-            {
-                StandIn.CollectNow(oCollector);
-                StandIn.RunWorkload(sDatabase);
-                List<SqlQueryStatCollectionBaseNotification> oItems = StandIn.CollectNow(oCollector);
-                StandIn.Execute("SELECT 1", sDatabase);
-                Dictionary<string, SqlQueryStatistic> oThird = StandIn.Executed(StandIn.CollectNow(oCollector));
-
-                Dictionary<string, SqlQueryStatistic> oExecuted = StandIn.Executed(oItems);
-                Assert.Equal(new[] { "SELECT 1", "SELECT 2 AS two" }, oExecuted.Keys.OrderBy(s => s));
-                Assert.Equal(3, oExecuted["SELECT 1"].Delta.ExecutionCount);
-                Assert.Equal(2, oExecuted["SELECT 2 AS two"].Delta.ExecutionCount);
-                Assert.Equal(SqlQueryPlanStatus.New, oExecuted["SELECT 1"].PlanStatus);
-                Assert.Equal(sDatabase, oExecuted["SELECT 1"].QueryText.DatabaseName);
-                Assert.Equal(2, oItems.OfType<SqlQueryStatCollectionStatisticsNotification>().Single().DeltaSummary.NewCount);
-
-                Assert.Equal(new[] { "SELECT 1" }, oThird.Keys);
-                Assert.Equal(1, oThird["SELECT 1"].Delta.ExecutionCount);
-                Assert.Equal(4, oThird["SELECT 1"].ServerTotals.ExecutionCount);
-                Assert.Equal(SqlQueryPlanStatus.Existing, oThird["SELECT 1"].PlanStatus);
-            }
-        }
-
-        [Fact]
-        public void M3_ServerSideDelta()
-        {
-            string sDatabase = StandIn.CreateDatabase("m3");
-            using (SqlQueryStatCollector oCollector = StandIn.Start(StandIn.Settings(SqlQueryStatCollectionMethods.M3_ProcessStatisticsForAllQueriesServerSideAndRetrieveDeltaOnly, sDatabase)))
+            string sDatabase = StandIn.CreateDatabase("m" + (int)eMethod);
+            using (SqlQueryStatCollector oCollector = StandIn.Start(StandIn.Settings(eMethod, sDatabase)))
             {
                 StandIn.CollectNow(oCollector);
                 StandIn.RunWorkload(sDatabase);
@@ -144,9 +117,23 @@ namespace SqlWorkloadCollector.Tests
                 Assert.Equal(sDatabase, oExecuted["SELECT 2 AS two"].QueryText.DatabaseName);
                 Assert.Equal(2, oItems.OfType<SqlQueryStatCollectionStatisticsNotification>().Single().DeltaSummary.NewCount);
 
+                Assert.Equal(new[] { "SELECT 1" }, oThird.Keys);
                 Assert.Equal(1, oThird["SELECT 1"].Delta.ExecutionCount);
+                Assert.Equal(4, oThird["SELECT 1"].ServerTotals.ExecutionCount);
                 Assert.Equal(SqlQueryPlanStatus.Existing, oThird["SELECT 1"].PlanStatus);
             }
+        }
+
+        [Fact]
+        public void M2_AllQueries_DeltasAgainstHistory()
+        {
+            AssertDeltasOfTheWorkload(SqlQueryStatCollectionMethods.M2_RetrieveStatisticsForAllQueriesAndCalculateDeltaClientSide);
+        }
+
+        [Fact]
+        public void M3_ServerSideDelta()
+        {
+            AssertDeltasOfTheWorkload(SqlQueryStatCollectionMethods.M3_ProcessStatisticsForAllQueriesServerSideAndRetrieveDeltaOnly);
         }
 
         [Fact]
