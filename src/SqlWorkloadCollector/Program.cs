@@ -63,7 +63,7 @@ namespace SqlWorkloadCollector
             }
         }
 
-        internal static SqlQueryStatCollectionSettings LoadSettings(string sSettingsFile)
+        private static SqlQueryStatCollectionSettings LoadSettings(string sSettingsFile)
         {
             JsonSerializerOptions oOptions = new JsonSerializerOptions();
             oOptions.Converters.Add(new JsonStringEnumConverter());
