@@ -244,13 +244,13 @@ namespace SqlServerStandIn
         private long Execute(TSqlStatement oStatement, List<KeyValuePair<string, object>> oParameters, out bool bCount)
         {
             bCount = false;
-            string sName = Regex.Match(oStatement.PostgresSql, @"(\w+)""?\s*$").Groups[1].Value;
             if (oStatement.FirstWord == "SET")
             {
                 return 0;
             }
             if (oStatement.FirstWord == "USE")
             {
+                string sName = GetDatabaseName(oStatement);
                 if (!UseDatabase(sName, true)) throw new InvalidOperationException("Database '" + sName + "' does not exist. Make sure that the name is entered correctly.");
                 return 0;
             }
@@ -258,7 +258,7 @@ namespace SqlServerStandIn
             if (oStatement.FirstWord == "CREATE" && oStatement.SecondWord == "DATABASE")
             {
                 sSql = "INSERT INTO sys.databases SELECT max(database_id) + 1, @name FROM sys.databases";
-                oParameters = new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("name", sName) };
+                oParameters = new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("name", GetDatabaseName(oStatement)) };
             }
 
             using (NpgsqlCommand oCommand = new NpgsqlCommand(sSql, moPg))
@@ -289,6 +289,12 @@ namespace SqlServerStandIn
                     return lRows;
                 }
             }
+        }
+
+        // The name that ends USE x and CREATE DATABASE x.
+        private static string GetDatabaseName(TSqlStatement oStatement)
+        {
+            return Regex.Match(oStatement.PostgresSql, @"(\w+)""?\s*$").Groups[1].Value;
         }
 
         private void BulkCopyMetadata(string sTable)
