@@ -294,7 +294,7 @@ namespace SqlWorkloadCollector.Tests
             SqlQueryStatCollectionSettings oSettings = StandIn.Settings(SqlQueryStatCollectionMethods.M2_RetrieveStatisticsForAllQueriesAndCalculateDeltaClientSide, sDatabase);
             oSettings.WritingEnabled = true;
             oSettings.ProcessingEnabled = true;
-            oSettings.ProcessingSQL = "INSERT INTO dbo.Processed_" + sDatabase + " SELECT SUM([ExecutionCount]) FROM dbo.QueryStatistics WHERE [DatabaseName] = '" + sDatabase + "'";
+            oSettings.ProcessingSQL = "INSERT INTO dbo.Processed_" + sDatabase + " SELECT SUM(ExecutionCount) FROM dbo.QueryStatistics WHERE DatabaseName = '" + sDatabase + "'";
             using (SqlQueryStatCollector oCollector = StandIn.Start(oSettings))
             {
                 StandIn.CollectNow(oCollector);

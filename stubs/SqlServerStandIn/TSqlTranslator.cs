@@ -1,6 +1,7 @@
 // Part of the SQL Server stand-in (see Program.cs): turns a T-SQL batch into PostgreSQL statements,
 // only as far as the collector's scripts, the schema script and the tests need.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -15,6 +16,7 @@ namespace SqlServerStandIn
         public string FirstWord = "";
         public string SecondWord = "";
         public string PostgresSql;
+        public Dictionary<string, string> Names = new Dictionary<string, string>();   // each name in lower case, as the statement first writes it
     }
 
     internal static class TSqlTranslator
@@ -26,6 +28,9 @@ namespace SqlServerStandIn
             { "nvarchar", "text" }, { "varchar", "text" }, { "nchar", "text" }, { "char", "text" }, { "sysname", "text" }, { "ntext", "text" },
             { "varbinary", "bytea" }, { "binary", "bytea" }, { "image", "bytea" },
         };
+
+        // Names as the CREATE statements wrote them, keyed in lower case: what SELECT * gives back.
+        public static readonly ConcurrentDictionary<string, string> DeclaredNames = new ConcurrentDictionary<string, string>();
 
         public static List<TSqlStatement> Translate(string sBatch)
         {
@@ -45,6 +50,7 @@ namespace SqlServerStandIn
                         oCurrent.EndIndex = i;
                         oCurrent.PostgresSql = oSb.ToString().Trim() + (sLimit != null ? " LIMIT " + sLimit : "");
                         oStatements.Add(oCurrent);
+                        if (oCurrent.FirstWord == "CREATE") foreach (KeyValuePair<string, string> oName in oCurrent.Names) DeclaredNames[oName.Key] = oName.Value;
                     }
                     oCurrent = null;
                     sLimit = null;
@@ -94,16 +100,10 @@ namespace SqlServerStandIn
                     i = Math.Min(i + 1, sBatch.Length);
                     oSb.Append(sBatch, iQuote, i - iQuote);
                 }
-                else if (c == '[')
+                else if (c == '[' || c == '"')
                 {
-                    int iEnd = sBatch.IndexOf(']', i);
-                    oSb.Append('"').Append(sBatch, i + 1, iEnd - i - 1).Append('"');
-                    i = iEnd + 1;
-                }
-                else if (c == '"')
-                {
-                    int iEnd = sBatch.IndexOf('"', i + 1);
-                    oSb.Append(sBatch, i, iEnd - i + 1);
+                    int iEnd = sBatch.IndexOf(c == '[' ? ']' : '"', i + 1);
+                    oSb.Append('"').Append(Lower(oCurrent, sBatch.Substring(i + 1, iEnd - i - 1))).Append('"');
                     i = iEnd + 1;
                 }
                 else if (c == '#' || c == '@' || char.IsLetter(c) || c == '_')
@@ -118,7 +118,7 @@ namespace SqlServerStandIn
                     Match oMatch;
                     if (c == '#')
                     {
-                        oSb.Append('"').Append(sWord).Append('"');
+                        oSb.Append('"').Append(sWord.ToLowerInvariant()).Append('"');
                     }
                     else if (sUpper == "TOP" && (oMatch = Regex.Match(sBatch.Substring(i), @"^\s*\(?\s*(\d+)\s*\)?")).Success)
                     {
@@ -151,6 +151,7 @@ namespace SqlServerStandIn
                     else
                     {
                         oSb.Append(sWord);
+                        Lower(oCurrent, sWord);
                     }
                     sPreviousWord = sUpper;
                 }
@@ -163,6 +164,20 @@ namespace SqlServerStandIn
 
             if (oStatements.Count > 0) oStatements[oStatements.Count - 1].IsLast = true;
             return oStatements;
+        }
+
+        // Names match without regard to case, as under SQL Server's default collation: PostgreSQL gets them in lower case
+        // (as it folds the bare ones), and the statement keeps how it wrote them.
+        private static string Lower(TSqlStatement oStatement, string sName)
+        {
+            oStatement.Names.TryAdd(sName.ToLowerInvariant(), sName);
+            return sName.ToLowerInvariant();
+        }
+
+        // A name PostgreSQL gives back, as SQL Server would: as the statement wrote it, else as a CREATE wrote it.
+        public static string ClientName(TSqlStatement oStatement, string sName)
+        {
+            return oStatement.Names.TryGetValue(sName, out string sWritten) || DeclaredNames.TryGetValue(sName, out sWritten) ? sWritten : sName;
         }
     }
 }

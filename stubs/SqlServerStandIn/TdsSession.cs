@@ -276,7 +276,7 @@ namespace SqlServerStandIn
                         return oReader.RecordsAffected;
                     }
                     Type[] oTypes = Enumerable.Range(0, oReader.FieldCount).Select(oReader.GetFieldType).ToArray();
-                    WriteColumns(Enumerable.Range(0, oReader.FieldCount).Select(oReader.GetName).ToArray(), oTypes);
+                    WriteColumns(Enumerable.Range(0, oReader.FieldCount).Select(i => TSqlTranslator.ClientName(oStatement, oReader.GetName(i))).ToArray(), oTypes);
                     long lRows = 0;
                     object[] oValues = new object[oReader.FieldCount];
                     while (oReader.Read())
@@ -294,7 +294,7 @@ namespace SqlServerStandIn
         // The name that ends USE x and CREATE DATABASE x.
         private static string GetDatabaseName(TSqlStatement oStatement)
         {
-            return Regex.Match(oStatement.PostgresSql, @"(\w+)""?\s*$").Groups[1].Value;
+            return TSqlTranslator.ClientName(oStatement, Regex.Match(oStatement.PostgresSql, @"(\w+)""?\s*$").Groups[1].Value);
         }
 
         private void BulkCopyMetadata(string sTable)
@@ -306,10 +306,11 @@ namespace SqlServerStandIn
             string[] sNames;
             try
             {
-                using (NpgsqlCommand oCommand = new NpgsqlCommand("SELECT * FROM " + TSqlTranslator.Translate(sTable)[0].PostgresSql + " LIMIT 0", moPg))
+                TSqlStatement oTable = TSqlTranslator.Translate(sTable)[0];
+                using (NpgsqlCommand oCommand = new NpgsqlCommand("SELECT * FROM " + oTable.PostgresSql + " LIMIT 0", moPg))
                 using (NpgsqlDataReader oReader = oCommand.ExecuteReader())
                 {
-                    sNames = Enumerable.Range(0, oReader.FieldCount).Select(oReader.GetName).ToArray();
+                    sNames = Enumerable.Range(0, oReader.FieldCount).Select(i => TSqlTranslator.ClientName(oTable, oReader.GetName(i))).ToArray();
                     WriteColumns(sNames, Enumerable.Range(0, oReader.FieldCount).Select(oReader.GetFieldType).ToArray());
                     WriteDone(DoneMore, 0);
                 }
@@ -345,7 +346,7 @@ namespace SqlServerStandIn
                 sNames[i] = ReadBVarChar(oReader);
             }
 
-            string sSql = "INSERT INTO " + TSqlTranslator.Translate(msBulkTable)[0].PostgresSql + " (" + string.Join(", ", sNames.Select(s => "\"" + s + "\""))
+            string sSql = "INSERT INTO " + TSqlTranslator.Translate(msBulkTable)[0].PostgresSql + " (" + string.Join(", ", sNames.Select(s => "\"" + s.ToLowerInvariant() + "\""))
                 + ") VALUES (" + string.Join(", ", Enumerable.Range(0, iColumns).Select(i => "@p" + i)) + ")";
             long lRows = 0;
             try
