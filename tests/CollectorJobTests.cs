@@ -262,6 +262,24 @@ namespace SqlWorkloadCollector.Tests
                 Task.WaitAny(new[] { oCollector.Task }, 5000);
                 Assert.True(oCollector.Task.IsFaulted);
             }
+
+            // M3: a failed setup of its tables, or of their first snapshot, is done again at the next collection
+            foreach (int iFailingScript in new[] { 1, 2 })
+            {
+                oSettings = StandIn.Settings(SqlQueryStatCollectionMethods.M3_ProcessStatisticsForAllQueriesServerSideAndRetrieveDeltaOnly, StandIn.CreateDatabase("setup"));
+                oSettings.UseCustomSqlDataCollectionScript = true;
+                oSettings.CustomDataCollectionSQL_Complex1 = iFailingScript == 1 ? "SELECT * FROM dbo.no_such_table" : Resources.DefaultCollectionQueryComplex1;
+                oSettings.CustomDataCollectionSQL_Complex2 = iFailingScript == 2 ? "SELECT * FROM dbo.no_such_table" : Resources.DefaultCollectionQueryComplex2;
+                StandIn.RunWorkload(oSettings.DataCollectionFilter_DatabaseName);
+                using (SqlQueryStatCollector oCollector = StandIn.Start(oSettings))
+                {
+                    Assert.Single(StandIn.CollectNow(oCollector).OfType<SqlQueryStatCollectionErrorNotification>());
+                    oSettings.UseCustomSqlDataCollectionScript = false;
+                    Assert.Empty(StandIn.Executed(StandIn.CollectNow(oCollector)));
+                    StandIn.RunWorkload(oSettings.DataCollectionFilter_DatabaseName);
+                    Assert.Equal(3, StandIn.Executed(StandIn.CollectNow(oCollector))["SELECT 1"].Delta.ExecutionCount);
+                }
+            }
         }
 
         [Fact]

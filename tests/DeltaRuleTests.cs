@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace SqlWorkloadCollector.Tests
@@ -86,6 +87,20 @@ namespace SqlWorkloadCollector.Tests
             Assert.Equal(SqlQueryPlanStatus.SkippedAndFoundAgain, oInconsistent.PlanStatus);
             Assert.Equal((1, 1, 2L), (oSummary.NewCount, oSummary.ResetCount, oSummary.ExistingCount));
             Assert.Equal(new Dictionary<int, int> { { -1, 1 } }, oSummary.SkippedAndFoundAgainBreakdown);
+        }
+
+        [Fact]
+        public void LinkedQueryTexts_KeepTheirNullTextsInACopy()
+        {
+            SqlQueryStatistic oStat = Stat(1, 1);
+            oStat.QueryText.DatabaseName = null;
+            oStat.QueryText.BatchOrProcedureText = null;
+            SqlQueryStatistics oCollection = Collection(0, 100, oStat);
+
+            oCollection.LinkToStringDictionary(new StringDictionary());
+            SqlQueryText oCopy = oCollection.CreateCopy().Single().QueryText;
+
+            Assert.Equal((null, null, ""), (oCopy.DatabaseName, oCopy.BatchOrProcedureText, oCopy.QueryText));
         }
 
         [Fact]

@@ -26,6 +26,7 @@ namespace SqlWorkloadCollector
 		private SqlConnection moComplexDataCollectionPersistentConnection;
 		private string msComplexDataCollectionTableSuffix;
 		private bool mbComplexDataCollectionCurrentTableIsA;
+		private bool mbComplexDataCollectionTablesReady;
 
 		private Dictionary<SqlQueryPlanIdentifier, SqlQueryStatistic> moHistoricalQueryPlanStatistics;
 
@@ -173,7 +174,10 @@ namespace SqlWorkloadCollector
 					await Task.Delay((int)dtNextCollectionAtUtc.Subtract(dtUtcNow).TotalMilliseconds, moCT);
 				}
 
-				mdtNextCollectionAtUtc = DateTime.UtcNow.AddSeconds(moSettings.CollectionInterval);
+				lock (moSync)
+				{
+					mdtNextCollectionAtUtc = DateTime.UtcNow.AddSeconds(moSettings.CollectionInterval);
+				}
 			}
 			else
 			{
@@ -786,7 +790,7 @@ namespace SqlWorkloadCollector
 
 			bool bInitialCollectionOnly = false;
 
-			if ((moComplexDataCollectionPersistentConnection == null || moComplexDataCollectionPersistentConnection.State != ConnectionState.Open))
+			if ((moComplexDataCollectionPersistentConnection == null || moComplexDataCollectionPersistentConnection.State != ConnectionState.Open || mbComplexDataCollectionTablesReady == false))
 			{
 				// -----------------
 				// First collection (or error reconnect attempt)
@@ -815,6 +819,7 @@ namespace SqlWorkloadCollector
 				// Create two tables
 				bInitialCollectionOnly = true;
 				mbComplexDataCollectionCurrentTableIsA = false;
+				mbComplexDataCollectionTablesReady = false;
 				msComplexDataCollectionTableSuffix = DateTime.UtcNow.ToString("yyMMddHHmmss");
 
 				string sSQL = "";
@@ -911,7 +916,9 @@ namespace SqlWorkloadCollector
 				DateTime dtDbNow = oReader.GetDateTime(0);
 				if ((bInitialCollectionOnly == true))
 				{
+					await oReader.NextResultAsync(moCT); // raises an error of the first snapshot
 					mbComplexDataCollectionCurrentTableIsA = bComplexDataCollectionCurrentTableIsA;
+					mbComplexDataCollectionTablesReady = true;
 					return new SqlQueryStatistics(false, dtTimeOfLastCapture, dtDbNow, 0, 0, false);
 				}
 

@@ -27,7 +27,7 @@ namespace SqlWorkloadCollector
             msQueryText = sQueryText;
         }
 
-        public SqlQueryText(short? iDatabaseId, int? iObjectId, short? iNumber, bool? bEncrypted, StringDictionary oStrings, int iDatabaseNameIndex, int iBatchOrProcedureIndex, int iQueryTextIndex)
+        public SqlQueryText(short? iDatabaseId, int? iObjectId, short? iNumber, bool? bEncrypted, StringDictionary oStrings, int? iDatabaseNameIndex, int? iBatchOrProcedureIndex, int? iQueryTextIndex)
         {
             miDatabaseId = iDatabaseId;
             miDatabaseNameIndex = iDatabaseNameIndex;
@@ -131,7 +131,7 @@ namespace SqlWorkloadCollector
             if (moStrings == null)
                 return new SqlQueryText(miDatabaseId, msDatabaseName, miObjectId, miNumber, mbEncrypted, msBatchOrProcedureText, msQueryText);
 
-            return new SqlQueryText(miDatabaseId, miObjectId, miNumber, mbEncrypted, moStrings, miDatabaseNameIndex.Value, miBatchOrProcedureIndex.Value, miQueryTextIndex.Value);
+            return new SqlQueryText(miDatabaseId, miObjectId, miNumber, mbEncrypted, moStrings, miDatabaseNameIndex, miBatchOrProcedureIndex, miQueryTextIndex);
             
         }
 

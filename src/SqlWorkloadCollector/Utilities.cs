@@ -150,7 +150,7 @@ namespace SqlWorkloadCollector
         
         internal static int? GetRegistryCurrentUserSubKeyValueInt32(string sSubKeyPath, string sValueName)
         {
-            RegistryKey rkSubKey = Registry.CurrentUser.OpenSubKey(sSubKeyPath);
+            using RegistryKey rkSubKey = Registry.CurrentUser.OpenSubKey(sSubKeyPath);
             if (rkSubKey == null) return null;
             if (rkSubKey.GetValueNames().Where(s => string.Compare(s, sValueName, ignoreCase: true) == 0).Select(s => 1).Sum() <= 0) return null;
             int iValue = (int) rkSubKey.GetValue(sValueName);
