@@ -41,10 +41,10 @@ namespace SqlWorkloadCollector
             }
         }
 
-        public int? NewPercentage { get { return (int?)(CurrentCount != null && CurrentCount != 0 && NewCount != null ? Math.Min(100, Math.Max(0, (int)(NewCount.Value / (double)CurrentCount.Value * 100.0))) : (int?)null); } }
-        public int? ResetPercentage { get { return (int?)(PreviousCount != null && PreviousCount != 0 && ResetCount != null ? Math.Min(100, Math.Max(0, (int)(ResetCount.Value / (double)PreviousCount.Value * 100.0))) : (int?)null); } }
-        public int? ExistingPercentage { get { return (int?)(PreviousCount != null && PreviousCount != 0 && ExistingCount != null ? Math.Min(100, Math.Max(0, (int)(ExistingCount.Value / (double)PreviousCount.Value * 100.0))) : (int?)null); } }
-        public int? DeletePercentage { get { return (int?)(PreviousCount != null && PreviousCount != 0 && DeleteCount != null ? Math.Min(100, Math.Max(0, (int)(DeleteCount.Value / (double)PreviousCount.Value * 100.0))) : (int?)null); } }
+        public int? NewPercentage { get { return CurrentCount != null && CurrentCount != 0 && NewCount != null ? Math.Min(100, Math.Max(0, (int)(NewCount.Value / (double)CurrentCount.Value * 100.0))) : (int?)null; } }
+        public int? ResetPercentage { get { return PreviousCount != null && PreviousCount != 0 && ResetCount != null ? Math.Min(100, Math.Max(0, (int)(ResetCount.Value / (double)PreviousCount.Value * 100.0))) : (int?)null; } }
+        public int? ExistingPercentage { get { return PreviousCount != null && PreviousCount != 0 && ExistingCount != null ? Math.Min(100, Math.Max(0, (int)(ExistingCount.Value / (double)PreviousCount.Value * 100.0))) : (int?)null; } }
+        public int? DeletePercentage { get { return PreviousCount != null && PreviousCount != 0 && DeleteCount != null ? Math.Min(100, Math.Max(0, (int)(DeleteCount.Value / (double)PreviousCount.Value * 100.0))) : (int?)null; } }
 
         public override string ToString()
         {
@@ -296,16 +296,16 @@ namespace SqlWorkloadCollector
             if (other == null)
                 return 1;
 
-            int iComparis = Utilities.Compare(mbSqlHandle, other.SqlHandle);
-            if (iComparis != 0)
-                return iComparis;
+            int iComparison = Utilities.Compare(mbSqlHandle, other.SqlHandle);
+            if (iComparison != 0)
+                return iComparison;
 
-            iComparis = miStatementStartOffset.CompareTo(other.StatementStartOffset);
-            if (iComparis != 0)
-                return iComparis;
+            iComparison = miStatementStartOffset.CompareTo(other.StatementStartOffset);
+            if (iComparison != 0)
+                return iComparison;
 
-            iComparis = miStatementEndOffset.CompareTo(other.StatementEndOffset);
-            return iComparis;
+            iComparison = miStatementEndOffset.CompareTo(other.StatementEndOffset);
+            return iComparison;
         }
 
         public override bool Equals(object obj)
@@ -413,12 +413,12 @@ namespace SqlWorkloadCollector
             if (other == null)
                 return 1;
 
-            int iComparis = Utilities.Compare(mbPlanHandle, other.PlanHandle);
-            if (iComparis != 0)
-                return iComparis;
+            int iComparison = Utilities.Compare(mbPlanHandle, other.PlanHandle);
+            if (iComparison != 0)
+                return iComparison;
 
-            iComparis = miPlanGenerationNum.CompareTo(other.PlanGenerationNum);
-            return iComparis;
+            iComparison = miPlanGenerationNum.CompareTo(other.PlanGenerationNum);
+            return iComparison;
         }
 
         public override bool Equals(object obj)
@@ -489,9 +489,9 @@ namespace SqlWorkloadCollector
             return new SqlPlanIdentifier((byte[])mbPlanHandle.Clone(), miPlanGenerationNum);
         }
 
-        private byte[] mbPlanHandle { get; set; }
+        private byte[] mbPlanHandle;
 
-        private long miPlanGenerationNum { get; set; }
+        private long miPlanGenerationNum;
     }
 
     internal class SqlQueryPlanIdentifier : IComparable<SqlQueryPlanIdentifier>
@@ -519,12 +519,12 @@ namespace SqlWorkloadCollector
             if (other == null)
                 return 1;
 
-            int iComparis = moQueryId.CompareTo(other.QueryId);
-            if (iComparis != 0)
-                return iComparis;
+            int iComparison = moQueryId.CompareTo(other.QueryId);
+            if (iComparison != 0)
+                return iComparison;
 
-            iComparis = moPlanId.CompareTo(other.PlanId);
-            return iComparis;
+            iComparison = moPlanId.CompareTo(other.PlanId);
+            return iComparison;
         }
 
         public override bool Equals(object obj)
@@ -674,16 +674,16 @@ namespace SqlWorkloadCollector
             return (l1 != null ? l1.Value : 0) + (l2 != null ? l2.Value : 0);
         }
 
-        public void Multiply(double dMultipler)
+        public void Multiply(double dMultiplier)
         {
-            ExecutionCount = ExecutionCount != null ? (long?)((double)ExecutionCount.Value * dMultipler) : (long?)null;
-            WorkerTime = WorkerTime != null ? (long?)((double)WorkerTime.Value * dMultipler) : (long?)null;
-            PhysicalReads = PhysicalReads != null ? (long?)((double)PhysicalReads.Value * dMultipler) : (long?)null;
-            LogicalReads = LogicalReads != null ? (long?)((double)LogicalReads.Value * dMultipler) : (long?)null;
-            LogicalWrites = LogicalWrites != null ? (long?)((double)LogicalWrites.Value * dMultipler) : (long?)null;
-            ClrTime = ClrTime != null ? (long?)((double)ClrTime.Value * dMultipler) : (long?)null;
-            ElapsedTime = ElapsedTime != null ? (long?)((double)ElapsedTime.Value * dMultipler) : (long?)null;
-            Rows = Rows != null ? (long?)((double)Rows.Value * dMultipler) : (long?)null;
+            ExecutionCount = ExecutionCount != null ? (long?)(ExecutionCount.Value * dMultiplier) : (long?)null;
+            WorkerTime = WorkerTime != null ? (long?)(WorkerTime.Value * dMultiplier) : (long?)null;
+            PhysicalReads = PhysicalReads != null ? (long?)(PhysicalReads.Value * dMultiplier) : (long?)null;
+            LogicalReads = LogicalReads != null ? (long?)(LogicalReads.Value * dMultiplier) : (long?)null;
+            LogicalWrites = LogicalWrites != null ? (long?)(LogicalWrites.Value * dMultiplier) : (long?)null;
+            ClrTime = ClrTime != null ? (long?)(ClrTime.Value * dMultiplier) : (long?)null;
+            ElapsedTime = ElapsedTime != null ? (long?)(ElapsedTime.Value * dMultiplier) : (long?)null;
+            Rows = Rows != null ? (long?)(Rows.Value * dMultiplier) : (long?)null;
         }
 
         public void SetValuesEqualToDifferenceBetween(SqlQueryBaseMetric oLarger, SqlQueryBaseMetric oSmaller)
@@ -698,28 +698,28 @@ namespace SqlWorkloadCollector
             long l;
 
             l = (oSmaller.ExecutionCount != null ? oSmaller.ExecutionCount.Value : 0L);
-            this.ExecutionCount = oLarger.ExecutionCount != null ? (long?)(oLarger.ExecutionCount - l) : null;
+            this.ExecutionCount = oLarger.ExecutionCount != null ? oLarger.ExecutionCount - l : null;
 
             l = (oSmaller.WorkerTime != null ? oSmaller.WorkerTime.Value : 0L);
-            this.WorkerTime = oLarger.WorkerTime != null ? (long?)(oLarger.WorkerTime - l) : null;
+            this.WorkerTime = oLarger.WorkerTime != null ? oLarger.WorkerTime - l : null;
 
             l = (oSmaller.PhysicalReads != null ? oSmaller.PhysicalReads.Value : 0L);
-            this.PhysicalReads = oLarger.PhysicalReads != null ? (long?)(oLarger.PhysicalReads - l) : null;
+            this.PhysicalReads = oLarger.PhysicalReads != null ? oLarger.PhysicalReads - l : null;
 
             l = (oSmaller.LogicalReads != null ? oSmaller.LogicalReads.Value : 0L);
-            this.LogicalReads = oLarger.LogicalReads != null ? (long?)(oLarger.LogicalReads - l) : null;
+            this.LogicalReads = oLarger.LogicalReads != null ? oLarger.LogicalReads - l : null;
 
             l = (oSmaller.LogicalWrites != null ? oSmaller.LogicalWrites.Value : 0L);
-            this.LogicalWrites = oLarger.LogicalWrites != null ? (long?)(oLarger.LogicalWrites - l) : null;
+            this.LogicalWrites = oLarger.LogicalWrites != null ? oLarger.LogicalWrites - l : null;
 
             l = (oSmaller.ClrTime != null ? oSmaller.ClrTime.Value : 0L);
-            this.ClrTime = oLarger.ClrTime != null ? (long?)(oLarger.ClrTime - l) : null;
+            this.ClrTime = oLarger.ClrTime != null ? oLarger.ClrTime - l : null;
 
             l = (oSmaller.ElapsedTime != null ? oSmaller.ElapsedTime.Value : 0L);
-            this.ElapsedTime = oLarger.ElapsedTime != null ? (long?)(oLarger.ElapsedTime - l) : null;
+            this.ElapsedTime = oLarger.ElapsedTime != null ? oLarger.ElapsedTime - l : null;
 
             l = (oSmaller.Rows != null ? oSmaller.Rows.Value : 0L);
-            this.Rows = oLarger.Rows != null ? (long?)(oLarger.Rows - l) : null;
+            this.Rows = oLarger.Rows != null ? oLarger.Rows - l : null;
         }
 
         public SqlQueryBaseMetric CreateCopy()

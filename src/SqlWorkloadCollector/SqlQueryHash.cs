@@ -4,11 +4,11 @@ namespace SqlWorkloadCollector
 {
     internal class SqlQueryHash : IComparable<SqlQueryHash>
     {
-        private byte[] mbQueryHash { get; set; }
+        private byte[] mbQueryHash;
 
-        public SqlQueryHash(byte[] bPlanHandle)
+        public SqlQueryHash(byte[] bQueryHash)
         {
-            mbQueryHash = bPlanHandle;
+            mbQueryHash = bQueryHash;
         }
 
         public byte[] Hash { get { return mbQueryHash; } }

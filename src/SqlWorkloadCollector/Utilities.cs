@@ -70,7 +70,7 @@ namespace SqlWorkloadCollector
             for (int i = 0; i < bThis.Length; i++)
             {
                 Int32 iComparison = bThis[i].CompareTo(bOther[i]);
-                if (iComparison != (int)0) return iComparison;
+                if (iComparison != 0) return iComparison;
             }
 
             return 0;
