@@ -194,7 +194,7 @@ namespace SqlWorkloadCollector
 			}
 		}
 
-		// ' SQL 2005 ++
+		// SQL 2005 ++
 		private async Task<bool> CollectStatistics_SimpleRecent()
 		{
 			SetStatus(SqlQueryStatCollectionActivity.Collecting);
@@ -416,7 +416,7 @@ namespace SqlWorkloadCollector
 						throw new OperationCanceledException();
 					}
 
-					// ' Mandatory fields for a query stats row:
+					// Mandatory fields for a query stats row:
 					if ((oFields.ContainsKey("sql_handle") == false))
 					{
 						throw new ApplicationException("sql_handle field not found in query data!");
@@ -734,7 +734,7 @@ namespace SqlWorkloadCollector
 			}
 		}
 
-		// ' SQL 2012 ++
+		// SQL 2012 ++
 		private async Task<bool> CollectStatistics_Complex()
 		{
 			SetStatus(SqlQueryStatCollectionActivity.Collecting);
@@ -824,7 +824,7 @@ namespace SqlWorkloadCollector
 
 				string sSQL = "";
 
-				// ' Create tables
+				// Create tables
 				if (moSettings.UseCustomSqlDataCollectionScript)
 				{
 					sSQL += moSettings.CustomDataCollectionSQL_Complex1.Replace("{TableLetter}", "A");
@@ -954,7 +954,7 @@ namespace SqlWorkloadCollector
 						throw new OperationCanceledException();
 					}
 
-					// ' Mandatory fields for a query stats row:
+					// Mandatory fields for a query stats row:
 					if ((oFields.ContainsKey("sql_handle") == false))
 					{
 						throw new ApplicationException("sql_handle field not found in query data!");
@@ -1177,8 +1177,7 @@ namespace SqlWorkloadCollector
 							string sPlanStatus = null;
 							if ((oFields.ContainsKey("plan_status") && !await oReader.IsDBNullAsync(oFields["plan_status"])))
 							{
-								string sPlanStatusLetter = await oReader.GetFieldValueAsync<string>(oFields["plan_status"]);
-								sPlanStatus = sPlanStatusLetter;
+								sPlanStatus = await oReader.GetFieldValueAsync<string>(oFields["plan_status"]);
 							}
 
 							short? iDatabaseId = null;
@@ -1442,15 +1441,7 @@ namespace SqlWorkloadCollector
 					for (int p = 0; p <= aDatabases.Length - 1; p++)
 					{
 						string sDatabase = aDatabases[p];
-						int iDbId = this.moDatabaseNames.Where(oKvp =>
-						{
-							var tempVar = oKvp;
-							return String.Compare(tempVar.Value, sDatabase, true) == 0;
-						}).Select(oKvp =>
-						{
-							var tempVar2 = oKvp;
-							return tempVar2.Key;
-						}).FirstOrDefault();
+						int iDbId = this.moDatabaseNames.Where(oKvp => String.Compare(oKvp.Value, sDatabase, true) == 0).Select(oKvp => oKvp.Key).FirstOrDefault();
 						if ((iDbId == 0))
 						{
 							throw new ApplicationException("Unable to find database id for database '" + sDatabase + "' in SQL Server.");
@@ -1543,12 +1534,12 @@ namespace SqlWorkloadCollector
 						SetFieldValue<DateTime>(oRow, "CollectedAt", oStatistic.CollectedAt);
 						SetFieldValue(oRow, "LastCollectedAt", oStatistic.LastCollectedAt);
 
-						SetFieldValue<SqlBinary>(oRow, "SqlHandle", (SqlBinary)oStatistic.QueryId.SqlHandle);
+						SetFieldValue<SqlBinary>(oRow, "SqlHandle", oStatistic.QueryId.SqlHandle);
 						SetFieldValue<int>(oRow, "StatementStartOffset", oStatistic.QueryId.StatementStartOffset);
 						SetFieldValue<int>(oRow, "StatementEndOffset", oStatistic.QueryId.StatementEndOffset);
 
 						SetFieldValue<long>(oRow, "PlanGenerationNum", oStatistic.PlanId.PlanGenerationNum);
-						SetFieldValue<SqlBinary>(oRow, "PlanHandle", (SqlBinary)oStatistic.PlanId.PlanHandle);
+						SetFieldValue<SqlBinary>(oRow, "PlanHandle", oStatistic.PlanId.PlanHandle);
 
 						SetFieldValue<DateTime>(oRow, "CreationTime", oStatistic.CreationTime);
 						SetFieldValue<DateTime>(oRow, "LastExecutionTime", oStatistic.LastExecutionTime);
@@ -1591,8 +1582,8 @@ namespace SqlWorkloadCollector
 						SetFieldValue<long>(oRow, "MinRows", oStatistic.ServerLimitValues.MinRows);
 						SetFieldValue<long>(oRow, "MaxRows", oStatistic.ServerLimitValues.MaxRows);
 
-						SetFieldValue<SqlBinary>(oRow, "QueryHash", (SqlBinary)oStatistic.QueryHash); // ' SQL 2008+
-						SetFieldValue<SqlBinary>(oRow, "QueryPlanHash", (SqlBinary)oStatistic.QueryPlanHash); // ' SQL 2008+
+						SetFieldValue<SqlBinary>(oRow, "QueryHash", oStatistic.QueryHash); // SQL 2008+
+						SetFieldValue<SqlBinary>(oRow, "QueryPlanHash", oStatistic.QueryPlanHash); // SQL 2008+
 
 						if ((oStatistic.QueryText != null))
 						{
