@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SqlWorkloadCollector.Tests
 {
-    // The rules the collection jobs rest on, without a server.
+    // The delta rules the collection methods rest on, without a server.
     public class DeltaRuleTests
     {
         private static readonly DateTime mdtBase = new DateTime(2024, 1, 1);

@@ -49,7 +49,7 @@ namespace SqlWorkloadCollector.Tests
             return oRows;
         }
 
-        // The workload of the jobs: one statement run three times, another twice.
+        // The workload the collection tests measure: one statement run three times, another twice.
         public static void RunWorkload(string sDatabase)
         {
             Execute("SELECT 1", sDatabase, 3);

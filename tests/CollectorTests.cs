@@ -11,8 +11,8 @@ using Xunit;
 
 namespace SqlWorkloadCollector.Tests
 {
-    // The jobs, through the program's own path, on the SQL Server stand-in.
-    public class CollectorJobTests
+    // The program and its collector, through the program's own path, on the SQL Server stand-in.
+    public class CollectorTests
     {
         private class LineFeeder : TextReader
         {
